@@ -40,7 +40,7 @@ namespace Add_MSI
                 string file = "";
                 if (args.Length > 3)
                 {
-                    file = args[3].ToUpper();
+                    file = args[3];
                     // The existence check runs on the local file system here, before the editor is
                     // launched, so bad paths fail early.
                     bool FileCommand = System.IO.File.Exists(file);
@@ -89,9 +89,9 @@ namespace Add_MSI
                 // path below.
                 string strReference = (Environment.MachineName + String.Concat(".", strDomainDnsName)).ToUpper();                
 
-                // The GUID is wrapped in braces because the policy container's CN uses the braced
-                // form.
-                string args2 = "/gpobject:\"LDAP://" + strReference + "/CN={" + guid + "},CN=POLICIES,CN=SYSTEM," + DomainDN + "\"";
+                // The GUID is written in its braced form because the policy container's CN uses
+                // that form.
+                string args2 = "/gpobject:\"LDAP://" + strReference + "/CN=" + AppGuid.ToString("B").ToUpper() + ",CN=POLICIES,CN=SYSTEM," + DomainDN + "\"";
 
                 var startInfo = new ProcessStartInfo("GPME.MSC", args2);
 
@@ -138,13 +138,14 @@ namespace Add_MSI
                 Console.WriteLine("ERROR GPO UPDATE");
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
+                Environment.ExitCode = 1;
             };
         }
 
         static void Remove(Window window, ListControl listControl, string name)
         {
-            // Looks the row up by its displayed text, which is matched against the upper-cased
-            // argument, so a name shown in different case may not be found.
+            // Looks the row up by its displayed text, which is matched against the argument
+            // as given.
             ListItem item = listControl.Item(name);
             item.Select();
             item.RightClick();
