@@ -87,13 +87,13 @@ namespace Add_MSI
                 string strDomainDnsName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
                 // Builds this machine's FQDN, which serves as the domain controller in the LDAP
                 // path below.
-                string strReference = (Environment.MachineName + String.Concat(".", strDomainDnsName)).ToUpper();                
+                string strDomainController = (Environment.MachineName + String.Concat(".", strDomainDnsName)).ToUpper();                
 
                 // The GUID is written in its braced form because the policy container's CN uses
                 // that form.
-                string args2 = "/gpobject:\"LDAP://" + strReference + "/CN=" + AppGuid.ToString("B").ToUpper() + ",CN=POLICIES,CN=SYSTEM," + DomainDN + "\"";
+                string argsEditor = "/gpobject:\"LDAP://" + strDomainController + "/CN=" + AppGuid.ToString("B").ToUpper() + ",CN=POLICIES,CN=SYSTEM," + DomainDN + "\"";
 
-                var startInfo = new ProcessStartInfo("GPME.MSC", args2);
+                var startInfo = new ProcessStartInfo("GPME.MSC", argsEditor);
 
                 Application appEditor = Application.Launch(startInfo);
 
@@ -101,7 +101,7 @@ namespace Add_MSI
                 // The policy node text is built from a fixed prefix plus this machine's FQDN, so
                 // the path only matches when the policy's display name and the editor's host label
                 // take exactly this form.
-                windowEditor.Get<TestStack.White.UIItems.TreeItems.Tree>(SearchCriteria.ByClassName("SysTreeView32")).Node("MakerBot [" + strReference + "] Policy", "Computer Configuration", "Policies", "Software Settings",  "Software installation").Select();
+                windowEditor.Get<TestStack.White.UIItems.TreeItems.Tree>(SearchCriteria.ByClassName("SysTreeView32")).Node("MakerBot [" + strDomainController + "] Policy", "Computer Configuration", "Policies", "Software Settings",  "Software installation").Select();
 
                 ListControl listControl = windowEditor.Get(SearchCriteria.ByClassName("SysListView32")) as ListControl;  
 
@@ -181,18 +181,18 @@ namespace Add_MSI
             // The Open dialog appears asynchronously after the menu click; without this pause the
             // window search below can run before it exists.
             Thread.Sleep(1000);
-            Window window2 = app.GetWindows().FirstOrDefault(x => x.Title == "Open");
-            if (window2 == null) { throw new Exception("Open dialog not found"); };
-            window2.Get<TestStack.White.UIItems.TextBox>(SearchCriteria.ByClassName("Edit").AndAutomationId("1148")).SetValue(path);
-            window2.Get<TestStack.White.UIItems.Button>(SearchCriteria.ByClassName("Button").AndAutomationId("1")).Click();
+            Window windowOpen = app.GetWindows().FirstOrDefault(x => x.Title == "Open");
+            if (windowOpen == null) { throw new Exception("Open dialog not found"); };
+            windowOpen.Get<TestStack.White.UIItems.TextBox>(SearchCriteria.ByClassName("Edit").AndAutomationId("1148")).SetValue(path);
+            windowOpen.Get<TestStack.White.UIItems.Button>(SearchCriteria.ByClassName("Button").AndAutomationId("1")).Click();
 
             // The editor shows one Deploy Software dialog per selected package, so count must
             // equal the number of files passed in or a dialog is left open or the lookup throws.
             for (int i = 0; i < count; i++)
             {
-                Window window3 = app.GetWindows().FirstOrDefault(x => x.Title == "Deploy Software");
-                if (window3 == null) { throw new Exception("Deploy Software dialog not found"); };
-                window3.Get<TestStack.White.UIItems.Button>(SearchCriteria.ByClassName("Button").AndAutomationId("1")).Click();
+                Window windowDeploy = app.GetWindows().FirstOrDefault(x => x.Title == "Deploy Software");
+                if (windowDeploy == null) { throw new Exception("Deploy Software dialog not found"); };
+                windowDeploy.Get<TestStack.White.UIItems.Button>(SearchCriteria.ByClassName("Button").AndAutomationId("1")).Click();
                 // Gives the next Deploy Software dialog time to appear before the following
                 // lookup.
                 Thread.Sleep(1000);
