@@ -116,7 +116,7 @@ namespace Add_MSI
                     // Each .msi path is quoted and space-separated so the Open dialog accepts them
                     // as one multi-select entry; an empty folder yields a single pair of quotes
                     // with a count of zero.
-                    string paths = "\"" + String.Join("\" \"", files.ToArray()) + "\"";
+                    string paths = "\"" + String.Join("\" \"", files) + "\"";
                     Add(appEditor, windowEditor, listControl, paths, files.Length);
                 };
 
